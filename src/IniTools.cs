@@ -2,7 +2,6 @@ using CommandLine;
 using IniParser;
 using IniParser.Model;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Log.ErrorLogger;
 using System;
 using System.Collections.Generic;
 using System.IO;

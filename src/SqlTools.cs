@@ -1,5 +1,4 @@
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Log.ErrorLogger;
 using System;
 using System.Data.OleDb;
 
@@ -303,6 +302,23 @@ namespace Gartetix.GartetixX.Tools
                 mem.Close();
                 mem.Dispose();
             }
+        }
+
+        /// <summary>
+        /// True when the string is neither null, empty nor only whitespace, so it can be called on
+        /// null.
+        /// </summary>
+        public static bool IsNotEmptyOrWhiteSpace(this string aString)
+        {
+            return !string.IsNullOrWhiteSpace(aString);
+        }
+
+        /// <summary>
+        /// Removes every whitespace character, so "My Root" becomes "MyRoot".
+        /// </summary>
+        public static string RemoveAllSpaces(this string aString)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(aString, @"\s+", "");
         }
 
         /// <summary>

@@ -487,14 +487,6 @@ namespace Gartetix.GartetixX.Tools {
 
     }
 
-    public enum ClipboardFileType
-    {
-        Document,
-        Image,
-        Unknown
-    }
-
-
     public static class Win32API
     {
         const string USER32 = "user32.dll";
