@@ -179,10 +179,7 @@ namespace Gartetix.GartetixX.Tools
                                     {
                                         try
                                         {
-                                            // This comparison is case-sensitive, unlike the filter
-                                            // above, so ".HEIC" is passed to new Bitmap instead of
-                                            // to the HEIF conversion.
-                                            if (Path.GetExtension(pathFile) == ".heic" || Path.GetExtension(pathFile) == ".heif")
+                                            if (Path.GetExtension(pathFile).ToLower() == ".heic" || Path.GetExtension(pathFile).ToLower() == ".heif")
                                             {
                                                 bitmaps.Add(ConvertHeifToBitmap(pathFile));
                                                 wasSuccessful = true;

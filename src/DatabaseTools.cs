@@ -70,9 +70,8 @@ namespace Gartetix.GartetixX.Tools
 
                     int resultInt = aDefault;
 
-                    // When parsing fails, TryParse sets resultInt to 0, so a non-numeric value
-                    // returns 0, not aDefault.
-                    Int32.TryParse(aReaderString, out resultInt);
+                    if (!Int32.TryParse(aReaderString, out resultInt))
+                        resultInt = aDefault;
 
                     return resultInt;
                 }

@@ -20,15 +20,14 @@ namespace Gartetix.GartetixX.Tools
             {
                 List<string> newAddresses = new List<string>();
                 StringBuilder stringBuilder = new StringBuilder(addressToCheck.Length);
-                // Only lowercase ASCII letters pass this class, so uppercase letters fall to the
-                // default branch and are silently dropped unless the caller lowercases first. The
-                // space is kept on purpose here and is replaced later on.
+                // Only lowercase ASCII letters pass this class, so the input is lowercased below.
+                // The space is kept on purpose here and is replaced later on.
                 Regex chars = new Regex(@"[@!#$%&'*+./0-9=?_`a-z{|}~^ -]");
                 int atCount = 0;
 
                 // Only spaces are trimmed. Tabs and newlines stay and are removed by the character
                 // filter.
-                addressToCheck = addressToCheck.Trim(' ');
+                addressToCheck = addressToCheck.Trim(' ').ToLower();
 
                 for(int i = 0; i < addressToCheck.Length; i++)
                 {
@@ -67,8 +66,7 @@ namespace Gartetix.GartetixX.Tools
                             break;
                         default:
                             // Any character not matched, including other accented letters, is left
-                            // out without error. "Jörg!" becomes "oerg!" because 'J' is uppercase
-                            // and is dropped.
+                            // out without error, so "Jörg!" becomes "joerg!".
                             if(chars.IsMatch(addressToCheck[i].ToString()))
                             {
                                 stringBuilder.Append(addressToCheck[i]);

@@ -233,9 +233,8 @@ namespace Gartetix.GartetixX.Tools
             {
                 if (aINIFile == null)
                 {
-                    // Uses the stored path as given, without the correction and file name that
-                    // IniFilePath adds.
-                    aINIFile = _iniFilePath;
+                    // The gartetix60.ini in the settings folder, as DbIniPath reads it.
+                    aINIFile = IniFilePath;
                 }
                 var parser = new FileIniDataParser();
                 // INIWrite and INIRemoveSection use the same settings, so all three read a file

@@ -11,7 +11,7 @@ namespace Gartetix.GartetixX.Tools
         {
             { "at", "Österreich" },
             { "de", "Deutschland" },
-            { "su", "Schweiz" }
+            { "ch", "Schweiz" }
         };
 
         /// <summary>

@@ -200,13 +200,12 @@ namespace Gartetix.GartetixX.Tools {
         }
 
         private static bool CheckWebRemoteClientUpAndDownPaths(string aDownloadPath, string aUploadPath) {
-            // Uploads is probed first and Downloads only when Uploads exists; the exception
-            // message names the two paths the other way round.
+            // Uploads is probed first and Downloads only when Uploads exists.
             bool retVal = System.IO.Directory.Exists(aUploadPath);
             if (retVal) {
                 retVal = System.IO.Directory.Exists(aDownloadPath);
                 if (!retVal) {
-                    throw new Exception("Downloads-Path " + aDownloadPath + " was found successfull but Uploads-Path " + aUploadPath + " not available!");
+                    throw new Exception("Uploads-Path " + aUploadPath + " was found successfull but Downloads-Path " + aDownloadPath + " not available!");
                 }
             }
             return retVal;

@@ -31,14 +31,14 @@ namespace Gartetix.GartetixX.Tools {
         /// process can be copied.
         /// </summary>
         public static void FileCopy(string aSourceFilePath, string aDestinationFilePath, bool aOverwrite) {
-            // With aOverwrite false, FileMode.Create below still truncates an existing
-            // destination, so the flag only controls the explicit delete.
+            // With aOverwrite false an existing destination is left as it is and the copy fails
+            // with an IOException, as File.Copy does.
             if (aOverwrite && System.IO.File.Exists(aDestinationFilePath)) {
                 System.IO.File.Delete(aDestinationFilePath);
             }
             const int BUFFER_SIZE = 64 * 1024; // 64KB
             using (FileStream fileSource = new FileStream(aSourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                using (FileStream fileDest = new FileStream(aDestinationFilePath, FileMode.Create)) {
+                using (FileStream fileDest = new FileStream(aDestinationFilePath, aOverwrite ? FileMode.Create : FileMode.CreateNew)) {
                     byte [] buffer = new byte[BUFFER_SIZE];
                     int bytesRead;
 

@@ -453,7 +453,7 @@ namespace Gartetix.GartetixX.Tools
                     // Backslash and single quote are escaped so the SID cannot end the quoted
                     // string in the WQL query.
                     var lEscapedSid = aUserSid?.Replace("\\", "\\\\").Replace("'", "\\'");
-                    ManagementObjectSearcher lLocalUserSearcher = new ManagementObjectSearcher($"select * from Win32_Account where SID = '{lEscapedSid}'");
+                    ManagementObjectSearcher lLocalUserSearcher = new ManagementObjectSearcher($"select * from Win32_UserAccount where SID = '{lEscapedSid}'");
 
                     // A result object is created before any match, so a caller cannot tell "not
                     // found" from null alone here.
@@ -463,8 +463,6 @@ namespace Gartetix.GartetixX.Tools
                     {
                         lResultUser.AccountName = lUser["Name"].ToString();
                         lResultUser.WindowsSID = lUser["SID"].ToString();
-                        // Win32_Account has no FullName property, so this read can throw, which is
-                        // rethrown by the catch below.
                         lResultUser.DisplayName = lUser["FullName"].ToString();
                         lResultUser.DomainName = lUser["Domain"].ToString(); //Computer name is returned from Local system
                     }

@@ -70,9 +70,7 @@ namespace Gartetix.GartetixX.Tools
 
             try
             {
-                // Despite the method name this asks for WTSClientName, the name of the remote
-                // client machine, not the user name.
-                bool bSuccess = WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, WTS_CURRENT_SESSION, WTS_INFO_CLASS.WTSClientName, out lBuffer, out uint lByteCount);
+                bool bSuccess = WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, WTS_CURRENT_SESSION, WTS_INFO_CLASS.WTSUserName, out lBuffer, out uint lByteCount);
 
                 if (bSuccess)
                 {
