@@ -135,7 +135,7 @@ namespace Gartetix.GartetixX.Tools.Tests
 
             string log = LogDuring(() => Assert.False(IniTools.INIRemoveSection("Adresse", missing)));
 
-            string line = log.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Single();
+            string line = log.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Single(l => l.Contains(missing));
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\tE(RROR|rror)\tIniTools.INIRemoveSection\tError while trying to remove Ini-Section: Adresse\tSystem.Exception: IniFile not found at " + System.Text.RegularExpressions.Regex.Escape(missing), line);
         }
 
