@@ -85,12 +85,12 @@ namespace SqlServer
             do
             {
                 header = ReadExactly(aStream, 8);
-                if (header == null)
+                byte[] data = header == null ? null : ReadExactly(aStream, (header[2] << 8 | header[3]) - 8);
+                if (data == null)
                 {
                     aType = 0;
                     return null;
                 }
-                byte[] data = ReadExactly(aStream, (header[2] << 8 | header[3]) - 8);
                 message.Write(data, 0, data.Length);
             }
             while ((header[1] & 0x01) == 0);
