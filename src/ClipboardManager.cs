@@ -251,7 +251,7 @@ namespace Gartetix.GartetixX.Tools
 
                                                 if (extension.ToLower() == ".heic" || extension.ToLower() == ".heif")
                                                 {
-                                                    string filenameNoPath = Path.GetExtension(filenames.FirstOrDefault());
+                                                    string filenameNoPath = Path.GetFileName(filenames.FirstOrDefault());
                                                     var contents = innerFileStream.ToArray();
                                                     // HEIF bytes are written to a temp file first
                                                     // because ConvertHeifToBitmap works only on a file
@@ -531,13 +531,11 @@ namespace Gartetix.GartetixX.Tools
 
                             if (fileMemoryStream != null)
                             {
-                                // && binds tighter than ||. A file is kept when it is a non-image
-                                // and images are excluded, or when it has the wanted extension, or
-                                // when no filter was set. Because of the OR, setting both filters
-                                // keeps a file that passes either one.
-                                if (aNoImagesAllowed && !_compatibleImageTypes.Contains(extension.ToLower())
-                                    || aFileExtensionHasBeenGiven && filenameNoPath.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)
-                                    || !aNoImagesAllowed && !aFileExtensionHasBeenGiven)
+                                // A file is kept when it passes both filters, as in the drop
+                                // list branch: no image when images are excluded, and the wanted
+                                // extension when one was given.
+                                if ((!aNoImagesAllowed || !_compatibleImageTypes.Contains(extension.ToLower()))
+                                    && (!aFileExtensionHasBeenGiven || filenameNoPath.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     // The file keeps its original name inside the temp folder so
                                     // callers see the name it had on the clipboard.
@@ -575,9 +573,8 @@ namespace Gartetix.GartetixX.Tools
 
                                 if (fileMemoryStream != null)
                                 {
-                                    if (aNoImagesAllowed && !_compatibleImageTypes.Contains(extension.ToLower())
-                                        || aFileExtensionHasBeenGiven && filenameOnClipboard.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)
-                                        || !aNoImagesAllowed && !aFileExtensionHasBeenGiven)
+                                    if ((!aNoImagesAllowed || !_compatibleImageTypes.Contains(extension.ToLower()))
+                                        && (!aFileExtensionHasBeenGiven || filenameOnClipboard.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)))
                                     {
                                         string newPathFile = FileTools.CreateGartetixXTempFolder("Images", false, "", Path.GetFileName(filenameOnClipboard));
 

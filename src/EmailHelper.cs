@@ -153,7 +153,7 @@ namespace Gartetix.GartetixX.Tools
             {
                 return false;
             }
-            Regex emailChecker = new Regex(@"[a-z0-9!#$%&amp;'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&amp;'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?");
+            Regex emailChecker = new Regex(@"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?");
             if(emailChecker.IsMatch(addressToCheck))
             {
                 return true;
@@ -235,8 +235,7 @@ namespace Gartetix.GartetixX.Tools
                             foreach(string firstNameVar in validFirstNames)
                             {
                                 suggestions.Add(firstNameVar + @"." + validLastNames[x]);
-                                // This branch adds no "last-initial" form, unlike the one above,
-                                // so the shapes produced depend on which name had more variants.
+                                suggestions.Add(firstNameVar + @"." + validLastNames[x].Substring(0, 1));
                                 suggestions.Add(firstNameVar.Substring(0, 1) + @"." + validLastNames[x]);
                                 suggestions.Add(validLastNames[x] + @"." + firstNameVar);
                             }

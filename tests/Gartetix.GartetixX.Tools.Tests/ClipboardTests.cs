@@ -87,6 +87,9 @@ namespace Gartetix.GartetixX.Tools.Tests
             SetVirtualFile("attachment.png", PngBytes(5, 7));
             Assert.Equal(new Size(5, 7), ClipboardManager.TryGetBitmap().Single().Size);
 
+            SetVirtualFile("IMG_0003.heic", File.ReadAllBytes(Path.Combine(TestDataFolder, "sample.heic")));
+            Assert.Equal(new Size(64, 64), ClipboardManager.TryGetBitmap().Single().Size);
+
             Clipboard.Clear();
             Assert.Empty(ClipboardManager.TryGetBitmap());
         }
@@ -141,6 +144,13 @@ namespace Gartetix.GartetixX.Tools.Tests
 
             SetVirtualFile("photo.png", PngBytes(2, 2));
             Assert.Null(ClipboardManager.TryGetDocumentPath(true, true));
+            Assert.Null(ClipboardManager.TryGetDocumentPath(true, true, ".png"));
+
+            SetVirtualFile("notes.txt", Encoding.UTF8.GetBytes("Notiz"));
+            Assert.Null(ClipboardManager.TryGetDocumentPath(true, true, ".pdf"));
+
+            SetVirtualFile("report.pdf", new byte[] { 1, 2, 3 });
+            Assert.Equal("report.pdf", Path.GetFileName(ClipboardManager.TryGetDocumentPath(true, true, ".pdf").Single()));
         }
 
         [Fact]

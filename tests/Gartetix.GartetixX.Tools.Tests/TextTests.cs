@@ -75,6 +75,7 @@ namespace Gartetix.GartetixX.Tools.Tests
             Assert.True(EmailHelper.QuickCheckEmailAddress("Max@Firma.de"));
             Assert.False(EmailHelper.QuickCheckEmailAddress("max muster@firma.de"));
             Assert.False(EmailHelper.QuickCheckEmailAddress("müller@firma.de"));
+            Assert.False(EmailHelper.QuickCheckEmailAddress(";@firma.de"));
             Assert.Equal("@firma.de", EmailHelper.ValidateEmailBody("@firma.de"));
             Assert.Null(EmailHelper.ValidateEmailBody("firma.de"));
             Assert.Null(EmailHelper.ValidateEmailBody("@müller.de"));
@@ -86,6 +87,7 @@ namespace Gartetix.GartetixX.Tools.Tests
             var suggestions = EmailHelper.GetPossibleEmailAddressCombinations("MM", "Max", "Müller", true, "@firma.de");
 
             Assert.Equal(new[] { "max.mueller@firma.de", "mueller.max@firma.de", "max.m@firma.de", "m.mueller@firma.de", "m.m@firma.de", "mm@firma.de", "mueller@firma.de", "max@firma.de" }, suggestions);
+            Assert.Contains("anna.v@firma.de", EmailHelper.GetPossibleEmailAddressCombinations(null, "Anna", "von Berg", true, "@firma.de"));
             Assert.Empty(EmailHelper.GetPossibleEmailAddressCombinations(null, "Max", "Muster", true, "firma.de"));
             Assert.Equal(new[] { "max.muster", "muster.max", "max.m", "m.muster", "m.m", "muster", "max" }, EmailHelper.GetPossibleEmailAddressCombinations(null, "Max", "Muster", true, "firma.de", false));
         }
