@@ -170,10 +170,13 @@ namespace Gartetix.GartetixX.Tools
                                 if (pathFile != null)
                                 {
                                     // 10485760 bytes is 10 * 1024 * 1024, so 10 MB. One oversized
-                                    // file rejects the whole paste with null, even if earlier
-                                    // files were already added to the list.
+                                    // file rejects the whole paste with null, and the bitmaps of
+                                    // earlier files are disposed.
                                     if (new FileInfo(pathFile).Length > 10485760)
+                                    {
+                                        bitmaps.ForEach(b => b.Dispose());
                                         return null;
+                                    }
 
                                     if (!string.IsNullOrWhiteSpace(pathFile))
                                     {
@@ -181,8 +184,14 @@ namespace Gartetix.GartetixX.Tools
                                         {
                                             if (Path.GetExtension(pathFile).ToLower() == ".heic" || Path.GetExtension(pathFile).ToLower() == ".heif")
                                             {
-                                                bitmaps.Add(ConvertHeifToBitmap(pathFile));
-                                                wasSuccessful = true;
+                                                // A failed conversion gives null, which is not
+                                                // added, so the later tiers may still run.
+                                                Bitmap heifBitmap = ConvertHeifToBitmap(pathFile);
+                                                if (heifBitmap != null)
+                                                {
+                                                    bitmaps.Add(heifBitmap);
+                                                    wasSuccessful = true;
+                                                }
                                             }
                                             else
                                             {
@@ -260,9 +269,14 @@ namespace Gartetix.GartetixX.Tools
 
                                                     File.WriteAllBytes(storedFile, contents);
 
-                                                    bitmaps.Add(ConvertHeifToBitmap(storedFile));
+                                                    Bitmap heifBitmap = ConvertHeifToBitmap(storedFile);
 
-                                                    wasSuccessful = true;
+                                                    if (heifBitmap != null)
+                                                    {
+                                                        bitmaps.Add(heifBitmap);
+
+                                                        wasSuccessful = true;
+                                                    }
                                                 }
                                                 else
                                                 {
@@ -322,9 +336,18 @@ namespace Gartetix.GartetixX.Tools
                                                 {
                                                     innerFileStream.Position = 0;
 
-                                                    // HEIF entries in a multi-file paste go straight to
-                                                    // Image.FromStream with no conversion, so decoding
-                                                    // them fails and is only logged.
+                                                    // HEIF entries are converted through a temp file,
+                                                    // as for one virtual file.
+                                                    if (extension.ToLower() == ".heic" || extension.ToLower() == ".heif")
+                                                    {
+                                                        string storedFile = FileTools.CreateGartetixXTempFolder("Images", false, "", Path.GetFileName(filenameOnClipboard));
+                                                        File.WriteAllBytes(storedFile, innerFileStream.ToArray());
+                                                        Bitmap heifBitmap = ConvertHeifToBitmap(storedFile);
+                                                        if (heifBitmap != null)
+                                                            bitmaps.Add(heifBitmap);
+                                                        continue;
+                                                    }
+
                                                     Image image = Image.FromStream(innerFileStream);
 
                                                     if (image != null)
@@ -501,18 +524,20 @@ namespace Gartetix.GartetixX.Tools
             try
             {
                 // Clipboard format names are matched without regard to case, so this is the same
-                // Unicode descriptor as "FileGroupDescriptorW". The ANSI variant is tried as a
-                // fallback, but its file names are parsed with the Unicode layout.
+                // Unicode descriptor as "FileGroupDescriptorW". The ANSI variant,
+                // "FileGroupDescriptor", is tried as a fallback and parsed with its own layout.
                 fileGroupDescriptor = (Stream)Clipboard.GetData("FILEGROUPDESCRIPTORW");
 
+                bool ansiDescriptor = fileGroupDescriptor == null;
+
                 if (fileGroupDescriptor == null)
-                    fileGroupDescriptor = (Stream)Clipboard.GetData("FILEGROUPDESCRIPTORA");
+                    fileGroupDescriptor = (Stream)Clipboard.GetData("FileGroupDescriptor");
 
                 if (fileGroupDescriptor != null)
                 {
                     List<string> paths1 = new List<string>();
 
-                    string[] filenames = ReadFilenamesFromStream(fileGroupDescriptor);
+                    string[] filenames = ReadFilenamesFromStream(fileGroupDescriptor, ansiDescriptor);
 
                     if (filenames != null && filenames.Count() == 1)
                     {
@@ -623,10 +648,11 @@ namespace Gartetix.GartetixX.Tools
 
         /// <summary>
         /// Parses a FILEGROUPDESCRIPTORW blob: a UInt32 count, then for each entry a
-        /// FILEDESCRIPTORW of 76 bytes of fields followed by a 520-byte WCHAR[260] name. Returns
-        /// null after logging if the data is short or malformed.
+        /// FILEDESCRIPTORW of 72 bytes of fields followed by a 520-byte WCHAR[260] name. With
+        /// aAnsi it parses a FILEGROUPDESCRIPTORA, whose names are 260-byte CHAR[260] in the ANSI
+        /// code page. Returns null after logging if the data is short or malformed.
         /// </summary>
-        private static string[] ReadFilenamesFromStream(Stream stream)
+        private static string[] ReadFilenamesFromStream(Stream stream, bool aAnsi = false)
         {
             try
             {
@@ -649,15 +675,15 @@ namespace Gartetix.GartetixX.Tools
                         DateTime ftLastAccessTime = new DateTime(1601, 1, 1).AddTicks(reader.ReadInt64());
                         DateTime ftLastWriteTime = new DateTime(1601, 1, 1).AddTicks(reader.ReadInt64());
                         ulong nFileSize = (ulong)reader.ReadInt64();
-                        byte[] fileName = reader.ReadBytes(520);
+                        byte[] fileName = reader.ReadBytes(aAnsi ? 260 : 520);
                         int last = 0;
-                        // Steps two bytes at a time to find the UTF-16 null terminator, so last is
-                        // the byte length of the name. A full 520-byte name with no terminator
-                        // reads fileName[520] and throws, which ends in the null return.
-                        for (; last < fileName.Length; last++, last++)
-                            if (fileName[last] == 0 && fileName[last + 1] == 0)
+                        // Steps two bytes at a time (one for ANSI) to find the null terminator, so
+                        // last is the byte length of the name. A full 520-byte Unicode name with no
+                        // terminator reads fileName[520] and throws, which ends in the null return.
+                        for (; last < fileName.Length; last += aAnsi ? 1 : 2)
+                            if (fileName[last] == 0 && (aAnsi || fileName[last + 1] == 0))
                                 break;
-                        string filename = Encoding.Unicode.GetString(fileName, 0, last);
+                        string filename = (aAnsi ? Encoding.Default : Encoding.Unicode).GetString(fileName, 0, last);
                         // count goes down from the total, so Length - count gives indexes 0, 1, 2
                         // and so on, in order.
                         filenames[filenames.Length - count] = filename;

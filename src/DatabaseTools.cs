@@ -121,10 +121,10 @@ namespace Gartetix.GartetixX.Tools
             // Logs at Warning level on every call, including success.
             ErrorLogger.StaticLogger.Log(ErrorLogLevel.Warning, "DBUtils", "GetRowsCount()");
 
+            DbCommand CurrentDbCommand = null;
+
             try
             {
-                DbCommand CurrentDbCommand = null;
-
                 if (aDatabaseConnection is OleDbConnection)
                 {
                     // Only OleDb and SqlClient connections get a command. Any other type leaves
@@ -162,6 +162,10 @@ namespace Gartetix.GartetixX.Tools
             catch (Exception exc)
             {
                 ErrorLogger.StaticLogger.Log(ErrorLogLevel.Error, "Controller", "Cannot connect to database", exc);
+            }
+            finally
+            {
+                CurrentDbCommand?.Dispose();
             }
 
             // Zero means both an empty table and a failure; callers cannot tell them apart.

@@ -79,9 +79,9 @@ namespace Gartetix.GartetixX.Tools
                 bool isPath = false;
                 foreach (string arg in tmpArguments)
                 {
-                    // A -l option ends the path being collected, so the collected path is added
-                    // before the -l itself.
-                    if (arg.ToLower().StartsWith("-l"))
+                    // A -l option, or any other option after the path, ends the path being
+                    // collected, so the collected path is added before the option itself.
+                    if (arg.ToLower().StartsWith("-l") || (isPath && arg.StartsWith("-")))
                     {
                         if (!string.IsNullOrWhiteSpace(tmpFilePath))
                         {
@@ -93,8 +93,8 @@ namespace Gartetix.GartetixX.Tools
                     }
                     else
                     {
-                        // After -e or ini=, every later argument except -l is appended to the path
-                        // with one space between parts.
+                        // After -e or ini=, every later argument up to the next option is appended
+                        // to the path with one space between parts.
                         if (isPath)
                         {
                             if (tmpFilePath == String.Empty)

@@ -120,7 +120,8 @@ namespace Gartetix.GartetixX.Tools
                     {
                         FieldInfo f = m as FieldInfo;
                         PropertyInfo p = m as PropertyInfo;
-                        if (f != null || p != null)
+                        // Indexers need arguments to be read, so they are left out.
+                        if (f != null || (p != null && p.GetIndexParameters().Length == 0))
                         {
                             if (propWritten)
                             {
@@ -159,7 +160,7 @@ namespace Gartetix.GartetixX.Tools
                         {
                             FieldInfo f = m as FieldInfo;
                             PropertyInfo p = m as PropertyInfo;
-                            if (f != null || p != null)
+                            if (f != null || (p != null && p.GetIndexParameters().Length == 0))
                             {
                                 Type t = f != null ? f.FieldType : p.PropertyType;
                                 if (!(t.IsValueType || t == typeof(string)))

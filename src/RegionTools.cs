@@ -57,7 +57,9 @@ namespace Gartetix.GartetixX.Tools
             var list = new List<RegionInfo>();
             foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
             {
-                var region = new RegionInfo(culture.LCID);
+                // By name, as cultures without an LCID of their own share the placeholder 4096,
+                // which RegionInfo rejects.
+                var region = new RegionInfo(culture.Name);
                 // Several cultures share one region, so duplicates by name are skipped.
                 if (list.Where(p => p.Name == region.Name).Count() == 0)
                     list.Add(region);

@@ -68,7 +68,9 @@ namespace Gartetix.GartetixX.Tools.Tests
         {
             string heic = Path.Combine(_folder, "IMG_0001.HEIC");
             File.Copy(Path.Combine(TestDataFolder, "sample.heic"), heic);
-            SetFileDropList(PngFile("photo.png"), heic, Path.Combine(_folder, "notes.txt"));
+            string broken = Path.Combine(_folder, "broken.heic");
+            File.WriteAllText(broken, "no picture");
+            SetFileDropList(PngFile("photo.png"), heic, broken, Path.Combine(_folder, "notes.txt"));
 
             var bitmaps = ClipboardManager.TryGetBitmap();
 

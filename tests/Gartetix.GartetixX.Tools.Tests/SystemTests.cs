@@ -37,6 +37,9 @@ namespace Gartetix.GartetixX.Tools.Tests
             Assert.Equal(0, run.Item1);
             Assert.Equal(string.Join(Environment.NewLine, "Program: ToolsExample 1.0.0.0", "IniFilePath: " + Path.Combine(settings, "gartetix60.ini"), "LicencePath: /tmp/lic.txt", "Jobs: a, b", "PoolPfad: /srv/pool", ""), run.Item2);
 
+            run = RunExample("-e " + settings + " -j a;b -n");
+            Assert.Contains("IniFilePath: " + Path.Combine(settings, "gartetix60.ini") + Environment.NewLine + "LicencePath: " + Environment.NewLine + "Jobs: a, b" + Environment.NewLine, run.Item2);
+
             run = RunExample("-j a -e " + _folder);
             Assert.Equal(0, run.Item1);
             Assert.Contains("LicencePath: " + Environment.NewLine + "Jobs: a" + Environment.NewLine + "PoolPfad: " + Environment.NewLine, run.Item2);

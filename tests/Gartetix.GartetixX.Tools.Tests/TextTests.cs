@@ -19,6 +19,7 @@ namespace Gartetix.GartetixX.Tools.Tests
             public DateTime Born { get; set; }
             public List<string> Tags { get; set; }
             public Person Partner { get; set; }
+            public char this[int aIndex] => Name[aIndex];
         }
 
         [Fact]
@@ -139,6 +140,7 @@ namespace Gartetix.GartetixX.Tools.Tests
             Assert.Contains("Tags=...", flat.ToString());
             Assert.Contains("Partner={ }", flat.ToString());
             Assert.DoesNotContain("Ben", flat.ToString());
+            Assert.DoesNotContain("Item=", flat.ToString());
             Assert.Contains("  Tags: a", deep.ToString());
             Assert.Contains("  Partner: Name=Ben", deep.ToString());
         }
