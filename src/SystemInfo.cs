@@ -17,11 +17,12 @@ namespace Gartetix.GartetixX.Tools {
         public static string getOperatingSystemInfo_ClientOSVerion()
         {
             System.Console.WriteLine("Displaying operating system info....\n");
-            var win32OperatingSystem = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+            using var win32OperatingSystem = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+            using var results = win32OperatingSystem.Get();
             var strOperSys = "";
             // Win32_OperatingSystem normally yields one instance; if several came back, the last
             // non-null Caption would win.
-            foreach (ManagementObject mgmtObject in win32OperatingSystem.Get())
+            foreach (ManagementObject mgmtObject in results)
             {
                 if (mgmtObject["Caption"] != null)
                 {
@@ -33,10 +34,11 @@ namespace Gartetix.GartetixX.Tools {
         public static string getOperatingSystemInfo_OSArchitecture()
         {
             System.Console.WriteLine("Displaying operating system info....\n");
-            var win32OperatingSystem = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+            using var win32OperatingSystem = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+            using var results = win32OperatingSystem.Get();
             var strOperSys = "";
             // Same single-instance query as the caption lookup, reading OSArchitecture instead.
-            foreach (ManagementObject mgmtObject in win32OperatingSystem.Get())
+            foreach (ManagementObject mgmtObject in results)
             {
                 if (mgmtObject["OSArchitecture"] != null)
                 {
@@ -48,11 +50,12 @@ namespace Gartetix.GartetixX.Tools {
         public static string getOperatingSystemInfo_OSSystemServicePack()
         {
             System.Console.WriteLine("Displaying operating system info....\n");
-            var win32OperatingSystem = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+            using var win32OperatingSystem = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+            using var results = win32OperatingSystem.Get();
             var strOperSys = "";
             // CSDVersion is null when no service pack is installed, so the result stays an empty
             // string in that case.
-            foreach (ManagementObject mgmtObject in win32OperatingSystem.Get())
+            foreach (ManagementObject mgmtObject in results)
             {
                 if (mgmtObject["CSDVersion"] != null)
                 {
@@ -65,7 +68,7 @@ namespace Gartetix.GartetixX.Tools {
         {
             // Only processor 0 is read, so on multi-socket machines the name of the first
             // processor stands for all of them.
-            var rk = Registry.LocalMachine.OpenSubKey(@"Hardware\Description\System\CentralProcessor\0", RegistryKeyPermissionCheck.ReadSubTree);
+            using var rk = Registry.LocalMachine.OpenSubKey(@"Hardware\Description\System\CentralProcessor\0", RegistryKeyPermissionCheck.ReadSubTree);
             if (rk != null && rk.GetValue("ProcessorNameString") != null)
             {
                 return rk.GetValue("ProcessorNameString").ToString();
@@ -74,9 +77,9 @@ namespace Gartetix.GartetixX.Tools {
         }
         public static string getIEVersion() {
             var subRegistryKey = @"Software\Microsoft\Internet Explorer";
-            // Throws if the key or the Version value is absent, because neither OpenSubKey nor
-            // GetValue is null-checked.
-            return Registry.LocalMachine.OpenSubKey(subRegistryKey, false).GetValue("Version").ToString();
+            // A missing key or value gives null.
+            using var rk = Registry.LocalMachine.OpenSubKey(subRegistryKey, false);
+            return rk?.GetValue("Version")?.ToString();
         }
         public static string getCurrentLoggedInUser() {
             return WindowsIdentity.GetCurrent().Name;
@@ -98,10 +101,11 @@ namespace Gartetix.GartetixX.Tools {
         }
         public static int CountPhysicalProcessors() {
 			int count = 0;
-            ManagementObjectSearcher objects = new ManagementObjectSearcher("Select * from Win32_ComputerSystem");
+            using ManagementObjectSearcher objects = new ManagementObjectSearcher("Select * from Win32_ComputerSystem");
+            using var results = objects.Get();
             // Counts are summed over all instances, so zero instances or null values give 0 rather
             // than an error.
-            foreach (var item in objects.Get()) {
+            foreach (var item in results) {
                 if (item["NumberOfProcessors"] != null) {
                     System.Console.WriteLine("Number Of Physical Processors: {0} ", item["NumberOfProcessors"]);
 					count += Convert.ToInt32(item["NumberOfProcessors"]);
@@ -114,7 +118,9 @@ namespace Gartetix.GartetixX.Tools {
             int coreCount = 0;
             // One Win32_Processor instance exists per socket, so cores are summed; two sockets
             // with 4 cores each give 8.
-            foreach (var item in new ManagementObjectSearcher("Select * from Win32_Processor").Get()) {
+            using var searcher = new ManagementObjectSearcher("Select * from Win32_Processor");
+            using var results = searcher.Get();
+            foreach (var item in results) {
                 if (item["NumberOfCores"] != null) {
                     coreCount += int.Parse(item["NumberOfCores"].ToString());
                 }
@@ -125,8 +131,9 @@ namespace Gartetix.GartetixX.Tools {
 
         public static int CountLogicalProcessor() {
 			int count = 0;
-			ManagementObjectSearcher objects = new ManagementObjectSearcher("Select * from Win32_ComputerSystem");
-            foreach (var item in objects.Get()) {
+			using ManagementObjectSearcher objects = new ManagementObjectSearcher("Select * from Win32_ComputerSystem");
+            using var results = objects.Get();
+            foreach (var item in results) {
                 if (item["NumberOfLogicalProcessors"] != null) {
 					count += Convert.ToInt32(item["NumberOfLogicalProcessors"]);
                     System.Console.WriteLine("Number Of Logical Processors: {0}", item["NumberOfLogicalProcessors"]);

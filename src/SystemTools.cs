@@ -95,9 +95,14 @@ namespace Gartetix.GartetixX.Tools {
         }
 
         public static bool IsProcessOpen(string aProcessName) {
-            // This is a substring match, so "word" also matches "winword"; it also checks every
-            // user's processes, unlike the WMI-based search.
-            return System.Diagnostics.Process.GetProcesses().Any(p => p.ProcessName.Contains(aProcessName));
+            // The whole name must match, ignoring case, so "word" does not match "winword"; it
+            // checks every user's processes, unlike the WMI-based search.
+            var processes = System.Diagnostics.Process.GetProcesses();
+            bool isOpen = processes.Any(p => string.Equals(p.ProcessName, aProcessName, StringComparison.OrdinalIgnoreCase));
+            foreach (var process in processes) {
+                process.Dispose();
+            }
+            return isOpen;
         }
 
         /// <summary>
@@ -106,12 +111,13 @@ namespace Gartetix.GartetixX.Tools {
         /// false.
         /// </summary>
         public static bool? OpenProcessIfNotRunning(string aProcessName, string aProcessPath, bool aCheckUserProcessesOnly = false, bool aBringToFront = true, string aArguments = null) {
+            // Process names have no ".exe", so a name given with it is looked up without it.
+            string processName = aProcessName.EndsWith(".exe") ? Path.GetFileNameWithoutExtension(aProcessName) : aProcessName;
             if((aCheckUserProcessesOnly && GetProcessInstancesOrKillThemByName(aProcessName, true, false).Length == 0)
-                || (!aCheckUserProcessesOnly && !IsProcessOpen(aProcessName))) {
-                var process = new System.Diagnostics.Process();
+                || (!aCheckUserProcessesOnly && !IsProcessOpen(processName))) {
+                using var process = new System.Diagnostics.Process();
                 try {
-                    // The name is used both as the file name and for a later lookup by process
-                    // name; GetProcessesByName expects the name without ".exe".
+                    // The file name gets ".exe"; the lookup by process name below goes without it.
                     process.StartInfo.FileName = System.IO.Path.Combine(aProcessPath, aProcessName.EndsWith(".exe") ? aProcessName : aProcessName + ".exe");
                     if (aArguments != null) {
                         process.StartInfo.Arguments = aArguments;
@@ -121,14 +127,14 @@ namespace Gartetix.GartetixX.Tools {
                     // before the focus attempt; this throws for processes without a message loop,
                     // which the catch turns into null.
                     process.WaitForInputIdle();
-                    BringProcessToFront(aProcessName);
+                    BringProcessToFront(processName);
                     return true;
                 } catch (Exception exPStart) {
                     Log.ErrorLogger.StaticLogger.Log(Log.ErrorLogLevel.Debug, "SystemTools.OpenProcessIfNotRunning", $"Error running process - Name: {(string.IsNullOrWhiteSpace(aProcessName) ? "NULL" : aProcessName)} - Path - {(string.IsNullOrWhiteSpace(aProcessPath) ? "NULL" : aProcessPath)} - Arguments - {(string.IsNullOrWhiteSpace(aArguments) ? "NULL" : aArguments)}", exPStart);
                     return null;
                 }
             } else if (aBringToFront) {
-                BringProcessToFront(aProcessName);
+                BringProcessToFront(processName);
                 return false;
             }
             return null;
@@ -187,8 +193,8 @@ namespace Gartetix.GartetixX.Tools {
                 // Backslashes and single quotes are escaped so the name cannot break out of the
                 // quoted WQL literal.
                 string escapedProcessName = processName.Replace("\\", "\\\\").Replace("'", "\\'");
-                var mos = new ManagementObjectSearcher(string.Format("Select * from Win32_Process where Caption ='{0}'", escapedProcessName));
-                var ragCollection = mos.Get();
+                using var mos = new ManagementObjectSearcher(string.Format("Select * from Win32_Process where Caption ='{0}'", escapedProcessName));
+                using var ragCollection = mos.Get();
                 if (ragCollection.Count == 0) {
                     return new int[] { };
                 }
@@ -198,7 +204,13 @@ namespace Gartetix.GartetixX.Tools {
 
                     int idProcess = Convert.ToInt32(rag["ProcessId"]);
 
-                    System.Diagnostics.Process processById = System.Diagnostics.Process.GetProcessById(idProcess);
+                    System.Diagnostics.Process processById;
+                    try {
+                        processById = System.Diagnostics.Process.GetProcessById(idProcess);
+                    } catch (ArgumentException) {
+                        // The process ended after the query; the others are still handled.
+                        continue;
+                    }
 
                     if (currentUserOnly) {
                         var args2 = new object[2];
@@ -223,6 +235,7 @@ namespace Gartetix.GartetixX.Tools {
                     } else {
                         foundProcesses.Add(idProcess);
                     }
+                    processById.Dispose();
 
                 }
                 return foundProcesses.ToArray();
@@ -237,8 +250,16 @@ namespace Gartetix.GartetixX.Tools {
             FileIOPermission fileWritePermission = new FileIOPermission(FileIOPermissionAccess.Write, aFolderName);
             writePermission.AddPermission(fileWritePermission);
             // This evaluates code-access permissions of the AppDomain, not NTFS ACLs; in a
-            // full-trust domain it returns true for any path.
+            // full-trust domain it is true for any path, so a file is then also created and
+            // deleted there to ask the file system.
             isWriteable = writePermission.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet);
+            if (isWriteable) {
+                try {
+                    File.Create(Path.Combine(aFolderName, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose).Dispose();
+                } catch (Exception) {
+                    isWriteable = false;
+                }
+            }
             return isWriteable;
         }
 
@@ -295,7 +316,7 @@ namespace Gartetix.GartetixX.Tools {
 
         public static bool OutlookInstalled() {
             // App Paths keys give the install folder in their Path value.
-            Microsoft.Win32.RegistryKey Rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\Currentversion\App paths\OUTLOOK.EXE");
+            using Microsoft.Win32.RegistryKey Rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\Currentversion\App paths\OUTLOOK.EXE");
             if (Rkey != null)
             {
                 // Path is appended directly to the exe name, so it must end in a backslash; a
@@ -352,7 +373,7 @@ namespace Gartetix.GartetixX.Tools {
         }
 
         public static bool GroupWiseInstalled() {
-            Microsoft.Win32.RegistryKey Rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\Currentversion\App paths\GrpWise.exe");
+            using Microsoft.Win32.RegistryKey Rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\Currentversion\App paths\GrpWise.exe");
             if (Rkey != null)
             {
                 string Checkpath = (string)Rkey.GetValue("Path") + "GrpWise.exe";
@@ -362,7 +383,7 @@ namespace Gartetix.GartetixX.Tools {
             return false;
         }
         public static bool IBMLotusInstalled() {
-            Microsoft.Win32.RegistryKey Rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\Currentversion\App paths\notes.exe");
+            using Microsoft.Win32.RegistryKey Rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\Currentversion\App paths\notes.exe");
             if (Rkey != null)
             {
                 string Checkpath = (string)Rkey.GetValue("Path") + "notes.exe";
@@ -409,21 +430,21 @@ namespace Gartetix.GartetixX.Tools {
         }
 
         /// <summary>
-        /// Throws a NullReferenceException when the host has no IPv4 address, unlike
-        /// LocalIPAddress, which returns an empty string.
+        /// Gives an empty string when the host has no IPv4 address, as LocalIPAddress does.
         /// </summary>
-        public static string GetLocalIPAddress() => Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(s=>s.AddressFamily == AddressFamily.InterNetwork).ToString();
+        public static string GetLocalIPAddress() => Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(s=>s.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? "";
 
         public static string GetProcessorName() {
-            ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Processor");
+            using ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Processor");
+            using var results = mos.Get();
             // Returns the name of the first processor instance only.
-            foreach (var result in mos.Get()) {
+            foreach (var result in results) {
                 return ((ManagementObject)result)["Name"].ToString();
             }
             return "Unknown";
         }
         public static string GetWorkGroup() {
-            ManagementObject mo = new ManagementObject(string.Format("Win32_ComputerSystem.Name='{0}'", Environment.MachineName));
+            using ManagementObject mo = new ManagementObject(string.Format("Win32_ComputerSystem.Name='{0}'", Environment.MachineName));
             // Workgroup is null on domain-joined machines, so the DNS domain name is used as the
             // fallback.
             object workGroup = mo["Workgroup"];
@@ -439,7 +460,9 @@ namespace Gartetix.GartetixX.Tools {
 
         public static string GetIEVersion() {
             var subRegistryKey = @"Software\Microsoft\Internet Explorer";
-            return Registry.LocalMachine.OpenSubKey(subRegistryKey, false).GetValue("Version").ToString();
+            // A missing key or value gives null.
+            using var rk = Registry.LocalMachine.OpenSubKey(subRegistryKey, false);
+            return rk?.GetValue("Version")?.ToString();
         }
 
         /// <summary>

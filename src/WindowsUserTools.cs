@@ -62,14 +62,15 @@ namespace Gartetix.GartetixX.Tools
                 {
                     // FindByIdentity returns null for an unknown user, and the null dereference
                     // here falls into the catch below, so the result is just an empty list.
-                    aErrorLogger?.Log(ErrorLogLevel.Debug, nameof(WindowsUserTools), @"Found user in domain, searching now in LDAP by displayname: " + lUser.DisplayName.ToString());
+                    aErrorLogger?.Log(ErrorLogLevel.Debug, nameof(WindowsUserTools), @"Found user in domain, searching now in LDAP by account name: " + lUser.SamAccountName);
 
-                    // The search goes by display name matched against cn, not by account name, so
-                    // it relies on the two being equal; the escaping keeps characters such as '('
-                    // or '*' in a display name from changing the filter.
-                    var lSearch = new DirectorySearcher(new DirectoryEntry($"LDAP://{lDomain}"))
+                    // The search goes by account name, which is unique in the domain, unlike the
+                    // display name; the escaping keeps characters such as '(' or '*' in a name
+                    // from changing the filter.
+                    using var lSearchRoot = new DirectoryEntry($"LDAP://{lDomain}");
+                    using var lSearch = new DirectorySearcher(lSearchRoot)
                     {
-                        Filter = $"(&(objectClass=user) (cn= {EscapeLdapFilterValue(lUser.DisplayName.ToString())}))",
+                        Filter = $"(&(objectClass=user)(sAMAccountName={EscapeLdapFilterValue(lUser.SamAccountName)}))",
                         PropertiesToLoad = { "memberOf" }
                     };
 
@@ -86,7 +87,7 @@ namespace Gartetix.GartetixX.Tools
 
                         // memberOf holds distinguished names, so each group is bound directly by
                         // its DN on the same domain server to read its binary objectSid.
-                        var lItem = new DirectoryEntry($"LDAP://{lDomain}/{lSecItem}");
+                        using var lItem = new DirectoryEntry($"LDAP://{lDomain}/{lSecItem}");
 
                         // objectSid is stored as a byte array, and the SecurityIdentifier
                         // constructor turns it into the "S-1-5-..." string form.
@@ -174,12 +175,12 @@ namespace Gartetix.GartetixX.Tools
                 } // <-- if current user is not a domain user the Win32_Useraccount of the OS should be queried
                 else
                 {
-                    // Win32_Account also returns groups and system accounts, not only users, and
-                    // Caption is usually in "DOMAIN\Name" form rather than a person's display
-                    // name.
-                    ManagementObjectSearcher lLocalUserSearcher = new ManagementObjectSearcher("select * from Win32_Account");
+                    // Win32_UserAccount returns user accounts only; Caption is usually in
+                    // "DOMAIN\Name" form rather than a person's display name.
+                    using ManagementObjectSearcher lLocalUserSearcher = new ManagementObjectSearcher("select * from Win32_UserAccount");
+                    using var lLocalUsers = lLocalUserSearcher.Get();
 
-                    foreach (ManagementObject lUser in lLocalUserSearcher.Get())
+                    foreach (ManagementObject lUser in lLocalUsers)
                     {
                         WindowsUser lNewWindowsUser = new WindowsUser();
                         lNewWindowsUser.AccountName = lUser["Name"].ToString();
@@ -302,6 +303,7 @@ namespace Gartetix.GartetixX.Tools
                                 }
                             }
                         }
+                        lADDomain.Dispose();
                     }
                     catch (Exception)
                     {
@@ -453,13 +455,14 @@ namespace Gartetix.GartetixX.Tools
                     // Backslash and single quote are escaped so the SID cannot end the quoted
                     // string in the WQL query.
                     var lEscapedSid = aUserSid?.Replace("\\", "\\\\").Replace("'", "\\'");
-                    ManagementObjectSearcher lLocalUserSearcher = new ManagementObjectSearcher($"select * from Win32_UserAccount where SID = '{lEscapedSid}'");
+                    using ManagementObjectSearcher lLocalUserSearcher = new ManagementObjectSearcher($"select * from Win32_UserAccount where SID = '{lEscapedSid}'");
+                    using var lLocalUsers = lLocalUserSearcher.Get();
 
                     // A result object is created before any match, so a caller cannot tell "not
                     // found" from null alone here.
                     lResultUser = new WindowsUser();
 
-                    foreach (ManagementObject lUser in lLocalUserSearcher.Get())
+                    foreach (ManagementObject lUser in lLocalUsers)
                     {
                         lResultUser.AccountName = lUser["Name"].ToString();
                         lResultUser.WindowsSID = lUser["SID"].ToString();

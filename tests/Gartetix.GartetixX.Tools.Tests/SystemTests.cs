@@ -85,6 +85,7 @@ namespace Gartetix.GartetixX.Tools.Tests
             SystemTools.OpenProcessIfNotRunning(name, _folder, false, true, "30");
             Assert.True(SystemTools.IsProcessOpen(name));
             Assert.Null(SystemTools.OpenProcessIfNotRunning(name, _folder, false, false, "30"));
+            Assert.Null(SystemTools.OpenProcessIfNotRunning(name + ".exe", _folder, false, false, "30"));
             Assert.Single(Process.GetProcessesByName(name));
 
             Assert.True(SystemTools.KillProcessByName(name));
@@ -155,6 +156,7 @@ namespace Gartetix.GartetixX.Tools.Tests
             Assert.Equal(address, SystemTools.GetLocalIPAddress());
 
             Assert.True(SystemTools.IsFolderWriteable(_folder));
+            Assert.False(SystemTools.IsFolderWriteable("/proc"));
             Assert.Equal(Environment.UserName, SystemInfo.getCurrentLoggedInUser());
             Assert.Equal(_folder, SystemTools.CheckVirtualStorePath(_folder, "gartetix60.ini"));
             Assert.Equal(@"C:\ProgramData\gartetix32\Data\", SystemTools.CheckVirtualStorePath(@"C:\ProgramData\gartetix32\Data\", "gartetix60.ini"));
