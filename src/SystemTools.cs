@@ -96,9 +96,10 @@ namespace Gartetix.GartetixX.Tools {
 
         public static bool IsProcessOpen(string aProcessName) {
             // The whole name must match, ignoring case, so "word" does not match "winword"; it
-            // checks every user's processes, unlike the WMI-based search.
-            var processes = System.Diagnostics.Process.GetProcesses();
-            bool isOpen = processes.Any(p => string.Equals(p.ProcessName, aProcessName, StringComparison.OrdinalIgnoreCase));
+            // checks every user's processes, unlike the WMI-based search. A process that exits
+            // during the lookup is not counted.
+            var processes = System.Diagnostics.Process.GetProcessesByName(aProcessName);
+            bool isOpen = processes.Length > 0;
             foreach (var process in processes) {
                 process.Dispose();
             }
