@@ -303,13 +303,16 @@ namespace Gartetix.GartetixX.Tools
                                 }
                             }
                         }
-                        lADDomain.Dispose();
                     }
                     catch (Exception)
                     {
                         ErrorLogger.StaticLogger.Log(ErrorLogLevel.Error, nameof(CheckUserIsInGroup) + "()", $"Error checking if CurrentUser: {aUserName}");
 
                         throw;
+                    }
+                    finally
+                    {
+                        lADDomain.Dispose();
                     }
                 }
             }
