@@ -117,15 +117,15 @@ namespace Gartetix.GartetixX.Tools
 
                     if (image != null)
                     {
-                        Bitmap binImage = null;
+                        Bitmap clipboardBitmap = null;
 
                         if (image is Bitmap)
                         {
-                            binImage = (Bitmap)image;
+                            clipboardBitmap = (Bitmap)image;
                         }
                         else
                         {
-                            binImage = new Bitmap(image);
+                            clipboardBitmap = new Bitmap(image);
 
                             image.Dispose();
 
@@ -134,7 +134,7 @@ namespace Gartetix.GartetixX.Tools
 
                         GC.Collect();
 
-                        bitmaps.Add(binImage);
+                        bitmaps.Add(clipboardBitmap);
 
                         wasSuccessful = true;
                     }
@@ -159,34 +159,30 @@ namespace Gartetix.GartetixX.Tools
 
                     if (filePathCollection != null && filePathCollection.Count > 0)
                     {
-                        string pathFile = null;
-
                         foreach (string filePath in filePathCollection)
                         {
                             if (_compatibleImageTypes.Contains(Path.GetExtension(filePath).ToLower()))
                             {
-                                pathFile = filePath;
-
-                                if (pathFile != null)
+                                if (filePath != null)
                                 {
                                     // 10485760 bytes is 10 * 1024 * 1024, so 10 MB. One oversized
                                     // file rejects the whole paste with null, and the bitmaps of
                                     // earlier files are disposed.
-                                    if (new FileInfo(pathFile).Length > 10485760)
+                                    if (new FileInfo(filePath).Length > 10485760)
                                     {
                                         bitmaps.ForEach(b => b.Dispose());
                                         return null;
                                     }
 
-                                    if (!string.IsNullOrWhiteSpace(pathFile))
+                                    if (!string.IsNullOrWhiteSpace(filePath))
                                     {
                                         try
                                         {
-                                            if (Path.GetExtension(pathFile).ToLower() == ".heic" || Path.GetExtension(pathFile).ToLower() == ".heif")
+                                            if (Path.GetExtension(filePath).ToLower() == ".heic" || Path.GetExtension(filePath).ToLower() == ".heif")
                                             {
                                                 // A failed conversion gives null, which is not
                                                 // added, so the later tiers may still run.
-                                                Bitmap heifBitmap = ConvertHeifToBitmap(pathFile);
+                                                Bitmap heifBitmap = ConvertHeifToBitmap(filePath);
                                                 if (heifBitmap != null)
                                                 {
                                                     bitmaps.Add(heifBitmap);
@@ -197,7 +193,7 @@ namespace Gartetix.GartetixX.Tools
                                             {
                                                 // new Bitmap(path) keeps the source file locked
                                                 // until the bitmap is disposed.
-                                                Bitmap b = new Bitmap(pathFile);
+                                                Bitmap b = new Bitmap(filePath);
                                                 bitmaps.Add(b);
                                                 wasSuccessful = true;
                                             }
@@ -287,11 +283,11 @@ namespace Gartetix.GartetixX.Tools
 
                                                     if (image != null)
                                                     {
-                                                        Bitmap binaryFile = new Bitmap(image);
+                                                        Bitmap bitmap = new Bitmap(image);
 
                                                         image.Dispose();
 
-                                                        bitmaps.Add(binaryFile);
+                                                        bitmaps.Add(bitmap);
 
                                                         wasSuccessful = true;
                                                     }
@@ -319,7 +315,7 @@ namespace Gartetix.GartetixX.Tools
                                     // One MemoryStream is expected per descriptor entry, in the
                                     // same order as the file names. A null stream simply skips
                                     // that file.
-                                    MemoryStream[] fileContents = ((MemoryStream[])dataObject.GetData(filenames.Count()));
+                                    MemoryStream[] fileContents = dataObject.GetData(filenames.Count());
 
                                     for (int i = 0; i < filenames.Length; i++)
                                     {
@@ -352,11 +348,11 @@ namespace Gartetix.GartetixX.Tools
 
                                                     if (image != null)
                                                     {
-                                                        Bitmap binaryFile = new Bitmap(image);
+                                                        Bitmap bitmap = new Bitmap(image);
 
                                                         image.Dispose();
 
-                                                        bitmaps.Add(binaryFile);
+                                                        bitmaps.Add(bitmap);
                                                     }
                                                 }
                                                 catch (Exception exc)
@@ -454,7 +450,7 @@ namespace Gartetix.GartetixX.Tools
         /// </summary>
         public static string[] TryGetDocumentPath(bool aOnlyOneFileAllowed = true, bool aNoImagesAllowed = false, string aSpecificFileExtension = null)
         {
-            bool aFileExtensionHasBeenGiven = !string.IsNullOrEmpty(aSpecificFileExtension);
+            bool fileExtensionHasBeenGiven = !string.IsNullOrEmpty(aSpecificFileExtension);
             string[] paths = null;
 
             if (Clipboard.ContainsFileDropList())
@@ -465,26 +461,26 @@ namespace Gartetix.GartetixX.Tools
 
                     if (filePathCollection != null)
                     {
-                        List<string> fileList1 = filePathCollection.Cast<string>().ToList();
+                        List<string> fileList = filePathCollection.Cast<string>().ToList();
 
                         string imagePath = null;
 
-                        if (aNoImagesAllowed || aFileExtensionHasBeenGiven)
+                        if (aNoImagesAllowed || fileExtensionHasBeenGiven)
                         {
                             // Walks backwards so RemoveAt does not shift entries that are still to
                             // be checked.
-                            for (int lvFileList1IndexCounter = fileList1.Count - 1; lvFileList1IndexCounter >= 0; lvFileList1IndexCounter--)
+                            for (int index = fileList.Count - 1; index >= 0; index--)
                             {
                                 if (aNoImagesAllowed)
                                 {
-                                    foreach (string imgTypes in _compatibleImageTypes)
+                                    foreach (string imageType in _compatibleImageTypes)
                                     {
-                                        if (fileList1[lvFileList1IndexCounter].EndsWith(imgTypes, StringComparison.InvariantCultureIgnoreCase))
+                                        if (fileList[index].EndsWith(imageType, StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             if (imagePath == null)
-                                                imagePath = fileList1[lvFileList1IndexCounter];
+                                                imagePath = fileList[index];
 
-                                            fileList1.RemoveAt(lvFileList1IndexCounter);
+                                            fileList.RemoveAt(index);
 
                                             break;
                                         }
@@ -493,17 +489,17 @@ namespace Gartetix.GartetixX.Tools
 
                                 // The index check is needed because the image filter above may
                                 // have just removed this entry and shortened the list.
-                                if (aFileExtensionHasBeenGiven && lvFileList1IndexCounter < fileList1.Count && !fileList1[lvFileList1IndexCounter].EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase))
-                                    fileList1.RemoveAt(lvFileList1IndexCounter);
+                                if (fileExtensionHasBeenGiven && index < fileList.Count && !fileList[index].EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase))
+                                    fileList.RemoveAt(index);
                             }
                         }
 
-                        if (fileList1.Any())
+                        if (fileList.Any())
                         {
                             if (aOnlyOneFileAllowed)
-                                paths = new string[1] { fileList1[0] };
+                                paths = new string[1] { fileList[0] };
                             else
-                                paths = fileList1.ToArray();
+                                paths = fileList.ToArray();
                         }
 
                         // When a drop list is present, this returns, possibly null, and never
@@ -535,7 +531,7 @@ namespace Gartetix.GartetixX.Tools
 
                 if (fileGroupDescriptor != null)
                 {
-                    List<string> paths1 = new List<string>();
+                    List<string> tempFilePaths = new List<string>();
 
                     string[] filenames = ReadFilenamesFromStream(fileGroupDescriptor, ansiDescriptor);
 
@@ -560,18 +556,18 @@ namespace Gartetix.GartetixX.Tools
                                 // list branch: no image when images are excluded, and the wanted
                                 // extension when one was given.
                                 if ((!aNoImagesAllowed || !_compatibleImageTypes.Contains(extension.ToLower()))
-                                    && (!aFileExtensionHasBeenGiven || filenameNoPath.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)))
+                                    && (!fileExtensionHasBeenGiven || filenameNoPath.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     // The file keeps its original name inside the temp folder so
                                     // callers see the name it had on the clipboard.
                                     string newPathFile = FileTools.CreateGartetixXTempFolder("Images", false, "", filenameNoPath);
 
-                                    using (FileStream fileMemoryStream2 = new FileStream(newPathFile, FileMode.Create))
+                                    using (FileStream fileStream = new FileStream(newPathFile, FileMode.Create))
                                     {
-                                        fileMemoryStream.WriteTo(fileMemoryStream2);
+                                        fileMemoryStream.WriteTo(fileStream);
                                     }
 
-                                    paths1.Add(newPathFile);
+                                    tempFilePaths.Add(newPathFile);
                                 }
                             }
                         }
@@ -582,7 +578,7 @@ namespace Gartetix.GartetixX.Tools
                         {
                             OutlookDataObject dataObject = new OutlookDataObject(Clipboard.GetDataObject());
 
-                            MemoryStream[] fileContents = ((MemoryStream[])dataObject.GetData(filenames.Count()));
+                            MemoryStream[] fileContents = dataObject.GetData(filenames.Count());
 
                             // Null stream arrays are not handled here; indexing fileContents below
                             // then throws, and the catch block logs the error.
@@ -599,16 +595,16 @@ namespace Gartetix.GartetixX.Tools
                                 if (fileMemoryStream != null)
                                 {
                                     if ((!aNoImagesAllowed || !_compatibleImageTypes.Contains(extension.ToLower()))
-                                        && (!aFileExtensionHasBeenGiven || filenameOnClipboard.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)))
+                                        && (!fileExtensionHasBeenGiven || filenameOnClipboard.EndsWith(aSpecificFileExtension, StringComparison.InvariantCultureIgnoreCase)))
                                     {
                                         string newPathFile = FileTools.CreateGartetixXTempFolder("Images", false, "", Path.GetFileName(filenameOnClipboard));
 
-                                        using (FileStream fileMemoryStream2 = new FileStream(newPathFile, FileMode.Create))
+                                        using (FileStream fileStream = new FileStream(newPathFile, FileMode.Create))
                                         {
-                                            fileMemoryStream.WriteTo(fileMemoryStream2);
+                                            fileMemoryStream.WriteTo(fileStream);
                                         }
 
-                                        paths1.Add(newPathFile);
+                                        tempFilePaths.Add(newPathFile);
 
                                         // When only one file is allowed, this stops at the first
                                         // file that passed the filter.
@@ -620,9 +616,9 @@ namespace Gartetix.GartetixX.Tools
                         }
                     }
 
-                    if (paths1.Any())
+                    if (tempFilePaths.Any())
                     {
-                        return paths1.ToArray();
+                        return tempFilePaths.ToArray();
                         
                     }
                         
