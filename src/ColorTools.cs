@@ -17,11 +17,7 @@ namespace Gartetix.GartetixX.Tools
 
         public static Color BgrToColor(int aBgr)
         {
-            Int32 colorInt = aBgr;
-
-            Color colorResult = Color.FromArgb(255, colorInt & 0xFF, (colorInt & 0xFF00) >> 8, (colorInt & 0xFF0000) >> 16);
-
-            return colorResult;
+            return Color.FromArgb(255, aBgr & 0xFF, (aBgr & 0xFF00) >> 8, (aBgr & 0xFF0000) >> 16);
         }
 
         public static int ColorToRgbInt(Color aColor)
@@ -32,11 +28,7 @@ namespace Gartetix.GartetixX.Tools
 
         public static Color RgbToColor(int aRgb)
         {
-            Int32 colorInt = aRgb;
-
-            Color colorResult = Color.FromArgb(255, (colorInt & 0xFF0000) >> 16, (colorInt & 0xFF00) >> 8, (colorInt & 0xFF));
-
-            return colorResult;
+            return Color.FromArgb(255, (aRgb & 0xFF0000) >> 16, (aRgb & 0xFF00) >> 8, (aRgb & 0xFF));
         }
     }
 }

@@ -28,8 +28,7 @@ namespace Gartetix.GartetixX.Tools
         {
             try
             {
-                OleDbConnectionStringBuilder mOleDbConnectionStringBuilder;
-                mOleDbConnectionStringBuilder = new OleDbConnectionStringBuilder(aConnectionString);
+                OleDbConnectionStringBuilder mOleDbConnectionStringBuilder = new OleDbConnectionStringBuilder(aConnectionString);
                 mOleDbConnectionStringBuilder.DataSource = aNewFilename;
 
                 return mOleDbConnectionStringBuilder.ToString();
@@ -66,11 +65,11 @@ namespace Gartetix.GartetixX.Tools
             {
                 if (aReader[aFieldName] != DBNull.Value)
                 {
-                    string aReaderString = aReader[aFieldName].ToString();
+                    string readerString = aReader[aFieldName].ToString();
 
                     int resultInt = aDefault;
 
-                    if (!Int32.TryParse(aReaderString, out resultInt))
+                    if (!Int32.TryParse(readerString, out resultInt))
                         resultInt = aDefault;
 
                     return resultInt;

@@ -50,9 +50,7 @@ namespace Gartetix.GartetixX.Tools
         /// </summary>
         public static string CreateGartetixXTempFolder(string aSubTempFolder = "", bool aCreateTempFileName = false, string aFileExtension = "", string aFileName = "")
         {
-            string tempDirectoryFile = string.Empty;
-
-            tempDirectoryFile = Path.Combine(Path.GetTempPath(), "gartetixX", aSubTempFolder, Path.GetRandomFileName());
+            string tempDirectoryFile = Path.Combine(Path.GetTempPath(), "gartetixX", aSubTempFolder, Path.GetRandomFileName());
 
             Directory.CreateDirectory(tempDirectoryFile);
             if(aCreateTempFileName)
@@ -208,10 +206,10 @@ namespace Gartetix.GartetixX.Tools
         {
             try
             {
-                string gartetixXTempSessionID = Path.Combine(Path.GetTempPath(), "gartetixX", "Images");
-                if(Directory.Exists(gartetixXTempSessionID))
+                string gartetixXTempImageFolder = Path.Combine(Path.GetTempPath(), "gartetixX", "Images");
+                if(Directory.Exists(gartetixXTempImageFolder))
                 {
-                    Directory.Delete(gartetixXTempSessionID, true);
+                    Directory.Delete(gartetixXTempImageFolder, true);
                 }
             }
             catch(Exception)

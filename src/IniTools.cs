@@ -106,9 +106,8 @@ namespace Gartetix.GartetixX.Tools
                         {
                             // Takes the text after the first '=' and rewrites it as the -e option,
                             // so "ini=C:\x" is parsed like "-e C:\x".
-                            string valMinus = arg.Substring(arg.IndexOf('=') + 1);
                             tmpCommandLine.Add("-e");
-                            tmpFilePath = valMinus;
+                            tmpFilePath = arg.Substring(arg.IndexOf('=') + 1);
                             isPath = true;
                         }
                         else if (arg.ToLower().StartsWith("-e"))
@@ -300,8 +299,8 @@ namespace Gartetix.GartetixX.Tools
                     // When the key already exists, AddKey returns false, and the existing value is
                     // overwritten instead.
                     data.Sections.AddSection(aSection);
-                    var tmp = data.Sections.GetSectionData(aSection).Keys.AddKey(aKey, aParameter);
-                    if (!tmp)
+                    bool keyAdded = data.Sections.GetSectionData(aSection).Keys.AddKey(aKey, aParameter);
+                    if (!keyAdded)
                     {
                         data[aSection][aKey] = aParameter;
                     }

@@ -96,8 +96,7 @@ namespace Gartetix.GartetixX.Tools
         {
             if (aDouble.HasValue)
             {
-                string tmpFloat = "";
-                tmpFloat = aDouble.ToString();
+                string tmpFloat = aDouble.ToString();
                 return "'" + tmpFloat.Replace(",", ".") + "'";
             }
             else
