@@ -41,11 +41,11 @@ namespace Gartetix.GartetixX.Tools
             // throws.
             var tmpTwoDigitCode = "";
             var tmpCi = aString.ToLower();
-            foreach (var rgInfo in CountryNames)
+            foreach (var country in CountryNames)
             {
-                if (rgInfo.Value.ToLower() == tmpCi)
+                if (country.Value.ToLower() == tmpCi)
                 {
-                    tmpTwoDigitCode = rgInfo.Key;
+                    tmpTwoDigitCode = country.Key;
                     break;
                 }
             }

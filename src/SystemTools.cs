@@ -22,7 +22,7 @@ namespace Gartetix.GartetixX.Tools {
 	
 	public static class SystemTools {
         private const int SW_RESTORE = 9;
-        private static int? OperatingSystem = null;
+        private static int? _operatingSystem = null;
 
         #region TOOLS
 
@@ -195,15 +195,15 @@ namespace Gartetix.GartetixX.Tools {
                 // quoted WQL literal.
                 string escapedProcessName = processName.Replace("\\", "\\\\").Replace("'", "\\'");
                 using var mos = new ManagementObjectSearcher(string.Format("Select * from Win32_Process where Caption ='{0}'", escapedProcessName));
-                using var ragCollection = mos.Get();
-                if (ragCollection.Count == 0) {
+                using var wmiProcesses = mos.Get();
+                if (wmiProcesses.Count == 0) {
                     return new int[] { };
                 }
                 List<int> foundProcesses = new List<int>();
 
-                foreach (var rag in ragCollection) {
+                foreach (var wmiProcess in wmiProcesses) {
 
-                    int idProcess = Convert.ToInt32(rag["ProcessId"]);
+                    int idProcess = Convert.ToInt32(wmiProcess["ProcessId"]);
 
                     System.Diagnostics.Process processById;
                     try {
@@ -214,10 +214,10 @@ namespace Gartetix.GartetixX.Tools {
                     }
 
                     if (currentUserOnly) {
-                        var args2 = new object[2];
-                        ((ManagementObject)rag).InvokeMethod("GetOwner", args2);
-                        string userNameProc = (string)args2[0];
-                        string domainNameProc = (string)args2[1];
+                        var ownerArgs = new object[2];
+                        ((ManagementObject)wmiProcess).InvokeMethod("GetOwner", ownerArgs);
+                        string userNameProc = (string)ownerArgs[0];
+                        string domainNameProc = (string)ownerArgs[1];
                         if (!string.IsNullOrEmpty(domainNameProc)) {
                             userNameProc = string.Format("{0}\\{1}", domainNameProc, userNameProc);
                         }
@@ -281,16 +281,16 @@ namespace Gartetix.GartetixX.Tools {
                     // Only the last path segment is compared, so "c:\programdata\gartetix32\data\"
                     // gives "data".
                     var lookingFor = pathToCheck.Substring(pathToCheck.LastIndexOf('\\')+1);
-                    var fixedPath = @"programdata\gartetix32\" + lookingFor;
-                    string fixed_path = null;
-                    string root_store = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\VirtualStore";
-                    if (Directory.Exists(root_store)) {
+                    var wantedPath = @"programdata\gartetix32\" + lookingFor;
+                    string candidatePath = null;
+                    string virtualStoreRoot = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\VirtualStore";
+                    if (Directory.Exists(virtualStoreRoot)) {
                         // Searches the whole VirtualStore tree recursively, which can be slow on a
                         // large store; the first directory holding the file wins.
-                        foreach (var testPath in Directory.GetDirectories(root_store, "*.*", System.IO.SearchOption.AllDirectories)) {
+                        foreach (var testPath in Directory.GetDirectories(virtualStoreRoot, "*.*", System.IO.SearchOption.AllDirectories)) {
                             if (testPath.ToLower().Contains("programdata\\gartetix32")) {
-                                fixed_path = @"programdata\gartetix32\" + testPath.Substring(testPath.LastIndexOf('\\')+1).ToLower();
-                                if (fixedPath == fixed_path) {
+                                candidatePath = @"programdata\gartetix32\" + testPath.Substring(testPath.LastIndexOf('\\')+1).ToLower();
+                                if (wantedPath == candidatePath) {
                                     if (File.Exists(Path.Combine(testPath, aFilename))) {
                                         return testPath;
                                     }
@@ -300,9 +300,9 @@ namespace Gartetix.GartetixX.Tools {
                         }
                     }
                 } else if (pathToCheck.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Windows).ToLower())) {
-                    string virt_store = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"VirtualStore\Windows");
-                    if (Directory.Exists(virt_store) && File.Exists(Path.Combine(virt_store, aFilename))) {
-                        return virt_store;
+                    string virtualStoreWindows = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"VirtualStore\Windows");
+                    if (Directory.Exists(virtualStoreWindows) && File.Exists(Path.Combine(virtualStoreWindows, aFilename))) {
+                        return virtualStoreWindows;
                     }
                 }
             }
@@ -335,42 +335,42 @@ namespace Gartetix.GartetixX.Tools {
         /// </summary>
         public static int GetOperatingSystem()
         {
-            if (!OperatingSystem.HasValue)
+            if (!_operatingSystem.HasValue)
             {
                 OperatingSystem o = Environment.OSVersion;
                 string versionNumber = (o.Version.Major.ToString() + "." + o.Version.Minor.ToString());
                 // Set before the switch, so the cache is filled even when no case matches.
-                OperatingSystem = 0;
+                _operatingSystem = 0;
                 switch (versionNumber)
                 {
                     case "6.3":
-                        OperatingSystem = 2; //"Windows 8.1");
+                        _operatingSystem = 2; //"Windows 8.1");
                         break;
                     case "6.2":
-                        OperatingSystem = 3; //"Windows 8");
+                        _operatingSystem = 3; //"Windows 8");
                         break;
                     case "6.1":
-                        OperatingSystem = 4; //"Windows 7");
+                        _operatingSystem = 4; //"Windows 7");
                         break;
                     case "6.0":
-                        OperatingSystem = 5; //"Windows Vista");
+                        _operatingSystem = 5; //"Windows Vista");
                         break;
                     case "5.2":
-                        OperatingSystem = 6; //"Windows XP");
+                        _operatingSystem = 6; //"Windows XP");
                         break;
                     case "5.1":
-                        OperatingSystem = 7; //"Windows XP");
+                        _operatingSystem = 7; //"Windows XP");
                         break;
                     case "5.0":
-                        OperatingSystem = 8; //"Windows 2000");
+                        _operatingSystem = 8; //"Windows 2000");
                         break;
                     case "10.0":
-                        OperatingSystem = 1; //"Windows 10");
+                        _operatingSystem = 1; //"Windows 10");
                         break;
                 }
             }
 
-            return OperatingSystem.Value;
+            return _operatingSystem.Value;
         }
 
         public static bool GroupWiseInstalled() {
@@ -440,7 +440,7 @@ namespace Gartetix.GartetixX.Tools {
             using var results = mos.Get();
             // Returns the name of the first processor instance only.
             foreach (var result in results) {
-                return ((ManagementObject)result)["Name"].ToString();
+                return result["Name"].ToString();
             }
             return "Unknown";
         }

@@ -227,11 +227,11 @@ namespace Gartetix.GartetixX.Tools
                 if (lADDomain != null)
                 {
                     using (PrincipalContext lDomainContext = new PrincipalContext(ContextType.Domain, lADDomain.Name))
-                    using (PrincipalSearcher lUserSearcher = new PrincipalSearcher(new GroupPrincipal(lDomainContext)))
+                    using (PrincipalSearcher lGroupSearcher = new PrincipalSearcher(new GroupPrincipal(lDomainContext)))
                     {
                         WindowsUser lNewWindowsGroup = null;
 
-                        foreach (var l_Group in lUserSearcher.FindAll())
+                        foreach (var l_Group in lGroupSearcher.FindAll())
                         {
                             var lDomainGroup = l_Group as GroupPrincipal;
                             if (lDomainGroup != null)

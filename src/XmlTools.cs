@@ -21,31 +21,31 @@ namespace Gartetix.GartetixX.Tools
         /// <param name="aDestinationPath">Destination path for new doc</param>
         public static void CreateXmlFile(string aRootName, List<XmlNodeTemplate> aXmlTemplate, string aDestinationPath)
         {
-            var lXrmlDoc = new XmlDocument();
+            var lXmlDoc = new XmlDocument();
 
             // The declaration is added first so it comes before the root element when the file is
             // saved.
-            XmlDeclaration lXmlDeclaration = lXrmlDoc.CreateXmlDeclaration("1.0", null, null);
+            XmlDeclaration lXmlDeclaration = lXmlDoc.CreateXmlDeclaration("1.0", null, null);
             lXmlDeclaration.Encoding = "UTF-8";
             lXmlDeclaration.Standalone = "yes";
             // The document is still empty here, so DocumentElement is null and InsertBefore simply
             // appends the declaration.
-            XmlElement lXmlDocDefinition = lXrmlDoc.DocumentElement;
-            lXrmlDoc.InsertBefore(lXmlDeclaration, lXmlDocDefinition);
+            XmlElement lXmlDocDefinition = lXmlDoc.DocumentElement;
+            lXmlDoc.InsertBefore(lXmlDeclaration, lXmlDocDefinition);
 
             // Create a new node.
-            XmlNode lRootLevelXmlNode = lXrmlDoc.CreateElement(aRootName.RemoveAllSpaces());
+            XmlNode lRootLevelXmlNode = lXmlDoc.CreateElement(aRootName.RemoveAllSpaces());
             // Whitespace is stripped because element names cannot contain spaces, for example "My
             // Root" becomes "MyRoot".
-            lXrmlDoc.AppendChild(lRootLevelXmlNode);
+            lXmlDoc.AppendChild(lRootLevelXmlNode);
 
             // recursively run through the whole xml structure from root
             foreach (var lTemplateNode in aXmlTemplate)
             {
-                AppendXmlNode(lXrmlDoc, lRootLevelXmlNode, lTemplateNode);
+                AppendXmlNode(lXmlDoc, lRootLevelXmlNode, lTemplateNode);
             }
 
-            lXrmlDoc.Save(aDestinationPath);
+            lXmlDoc.Save(aDestinationPath);
         }
 
         /// <summary>
