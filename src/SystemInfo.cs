@@ -86,8 +86,7 @@ namespace Gartetix.GartetixX.Tools {
         }
         public static string LocalIPAddress() {
             string ipAddress = "";
-            IPHostEntry host;
-            host = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
             // Returns the first IPv4 address in DNS order; IPv6 entries are skipped, and an empty
             // string comes back when there is no IPv4 address.
             foreach (IPAddress ip in host.AddressList) {
