@@ -433,7 +433,7 @@ namespace Gartetix.GartetixX.Tools {
         /// <summary>
         /// Gives an empty string when the host has no IPv4 address, as LocalIPAddress does.
         /// </summary>
-        public static string GetLocalIPAddress() => Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(s=>s.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? "";
+        public static string GetLocalIPAddress() => SystemInfo.LocalIPAddress();
 
         public static string GetProcessorName() {
             using ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Processor");
@@ -459,12 +459,10 @@ namespace Gartetix.GartetixX.Tools {
             return "";
         }
 
-        public static string GetIEVersion() {
-            var subRegistryKey = @"Software\Microsoft\Internet Explorer";
-            // A missing key or value gives null.
-            using var rk = Registry.LocalMachine.OpenSubKey(subRegistryKey, false);
-            return rk?.GetValue("Version")?.ToString();
-        }
+        /// <summary>
+        /// A missing key or value gives null, as SystemInfo.getIEVersion does.
+        /// </summary>
+        public static string GetIEVersion() => SystemInfo.getIEVersion();
 
         /// <summary>
         /// Forces PreferredView to "0" and returns the previous value so the caller can restore it
